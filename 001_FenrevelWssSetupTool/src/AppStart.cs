@@ -1,0 +1,17 @@
+using Fenrevel.Wss.SetupTool.Features.Shared;
+using Unity;
+
+namespace Fenrevel.Wss.SetupTool;
+
+/// <summary> All application logic that show occur after DI registrations are complete, including Container-managed singletons. </summary>
+internal sealed class AppStart
+{
+    public static void Run(IUnityContainer container)
+    {
+        // Show the splash screen asap, as other services being created might take a while to start on some machines.
+        WindowService windowService = container.Resolve<WindowService>();
+        // Resolved by its concrete type, not IWindowService, so Unity builds this instance
+        // separately from the IWindowService singleton.
+        windowService.StartLaunchWindow();
+    }
+}
