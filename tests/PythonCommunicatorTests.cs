@@ -1,0 +1,149 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Fenrevel.SignaLink;
+using Xunit;
+
+namespace Fenrevel.Wss.Tests;
+
+public class PythonCommunicatorTests
+{
+    [Fact]
+    public void ConnectReportsTheBridgeAddress()
+    {
+        using var network = new SnapNetwork().Connect();
+
+        Assert.Equal(SnapNetwork.Bridge, network.Communicator.BridgeAddress);
+    }
+
+    [Fact]
+    public void AnUnopenablePortRaisesError()
+    {
+        using var network = new SnapNetwork("COM9");
+        var error = new TaskCompletionSource<string>();
+        network.Communicator.SerialConnected += (_, _) => error.TrySetResult("connected");
+        network.Communicator.Error += (_, e) => error.TrySetResult(e.Message);
+
+        network.Communicator.Start();
+
+        Assert.Contains("COM9", SnapNetwork.Wait(error.Task));
+    }
+
+    [Fact]
+    public void ALostLinkRaisesSerialDisconnectedAndAStopDoesNot()
+    {
+        using var network = new SnapNetwork().Connect();
+        int lost = 0;
+        var gone = new TaskCompletionSource();
+        network.Communicator.SerialDisconnected += (_, _) => { lost++; gone.TrySetResult(); };
+
+        network.Communicator.CleanStop();
+        network.Connect();
+        Assert.Equal(0, lost);
+
+        File.Delete(network.NetworkFile);
+        SnapNetwork.Wait(gone.Task);
+    }
+
+    [Fact]
+    public void ACommandGetsItsNodesAnswerAndAStateChangeSticks()
+    {
+        using var network = new SnapNetwork().Connect();
+
+        Assert.Equal("Lobby Receiver", network.Call(SnapNetwork.Receiver, "loadNvParam", "i8"));
+        Assert.Equal("Hall Repeater", network.Call(SnapNetwork.Repeater, "loadNvParam", "i8"));
+        network.Call(SnapNetwork.Receiver, "saveNvParam", "i8 sFront_Lobby");
+        network.Call(SnapNetwork.SpareRepeater, "setWRXRMAC", "a" + SnapNetwork.Receiver);
+
+        Assert.Equal("Front_Lobby", network.Call(SnapNetwork.Receiver, "loadNvParam", "i8"));
+        Assert.Equal(SnapNetwork.Receiver, network.Call(SnapNetwork.SpareRepeater, "readWRXRMAC"));
+        Assert.Contains("Front_Lobby", File.ReadAllText(network.NetworkFile));
+    }
+
+    [Fact]
+    public void ASilentNodeEndsInTimeoutAfterItsRetries()
+    {
+        using var network = new SnapNetwork().Connect();
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+
+        Assert.Equal("timeout", network.Call(SnapNetwork.OtherChannel, "readModel", retry: 1));
+        Assert.True(watch.ElapsedMilliseconds >= 4000, $"gave up after {watch.ElapsedMilliseconds} ms");
+        // The node's queue goes on with the next call.
+        Assert.Equal("timeout", network.Call(SnapNetwork.OtherChannel, "readModel"));
+    }
+
+    [Fact]
+    public void AMulticastHandsOnEveryNodeOnTheSticksChannelThenEnds()
+    {
+        using var network = new SnapNetwork().Connect();
+        var models = new Dictionary<string, string>();
+        var ended = new TaskCompletionSource();
+
+        network.Communicator.ExecuteCommandWithMultipleResponse("readModel", m => { lock (models) models[m.Address] = m.Data; }, ended.SetResult, 1000);
+        SnapNetwork.Wait(ended.Task);
+
+        Assert.Equal(new[] { "5E.20.01:WRX-R", "5E.30.01:WR", "5E.30.02:WR", "5E.40.01:WTX-M" },
+            models.Select(p => p.Key + ":" + p.Value).OrderBy(s => s));
+
+        // On the other channel, only the node there answers.
+        network.Call(SnapNetwork.Bridge, "setChannel", "i7 i7212");
+        var heard = new List<string>();
+        network.Communicator.ExecuteCommandWithMultipleResponse("readModel", m => { lock (heard) heard.Add(m.Address); }, () => { }, 1000);
+        Thread.Sleep(1500);
+        Assert.Equal(new[] { SnapNetwork.OtherChannel }, heard);
+    }
+
+    [Fact]
+    public void EndBroadcastListeningStopsWithoutEnd()
+    {
+        using var network = new SnapNetwork().Connect();
+        int answers = 0;
+        bool ended = false;
+
+        network.Communicator.ExecuteCommandWithMultipleResponse("readModel", _ => answers++, () => ended = true, 1000);
+        network.Communicator.EndBroadcastListening();
+        Thread.Sleep(1500);
+
+        Assert.Equal(0, answers);
+        Assert.False(ended);
+    }
+
+    [Fact]
+    public void AFirmwareUploadReportsRisingProgressThenDone()
+    {
+        using var network = new SnapNetwork().Connect();
+        string image = Path.Combine(network.LicenseFilePath, "image.bin");
+        File.WriteAllBytes(image, new byte[300]);
+        var progress = new List<float>();
+        var result = new TaskCompletionSource<int>();
+
+        Assert.Equal("Incorrect Password", network.Call(SnapNetwork.SpareRepeater, "unlockdevice", "i1"));
+        network.Communicator.StartFirmwareUpdate(SnapNetwork.SpareRepeater, image, result.SetResult, progress.Add);
+        Assert.Equal(2, SnapNetwork.Wait(result.Task));
+
+        int code = int.Parse(network.Call(SnapNetwork.SpareRepeater, "readUnlockCode"));
+        Assert.Equal("Device Unlocked", network.Call(SnapNetwork.SpareRepeater, "unlockdevice", $"i{8246 - code * 2}"));
+        result = new TaskCompletionSource<int>();
+        network.Communicator.StartFirmwareUpdate(SnapNetwork.SpareRepeater, image, result.SetResult, progress.Add);
+
+        Assert.Equal(3, SnapNetwork.Wait(result.Task));
+        Assert.True(progress.Count > 2);
+        Assert.Equal(progress.OrderBy(p => p), progress);
+        Assert.Equal(1f, progress.Last());
+    }
+
+    [Fact]
+    public void EveryLogLineLandsInTheLogFile()
+    {
+        using var network = new SnapNetwork();
+        var logger = new EventLogger(network);
+
+        logger.LogInfo("first line");
+        logger.LogError("second line");
+
+        string[] lines = File.ReadAllLines(network.LogFilePath);
+        Assert.Collection(lines, l => Assert.EndsWith("INFO first line", l), l => Assert.EndsWith("ERROR second line", l));
+    }
+}
