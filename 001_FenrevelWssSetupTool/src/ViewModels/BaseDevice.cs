@@ -247,7 +247,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                         // devices with a non-zero address.
                         if (WrxrAddress.Value?.Equals("00.00.00") == false && this is GenericDevice)
                         {
-                            _communicator.ExecuteCommandWithResponse(WrxrAddress.Value,"clearMaintReadyFlags",null, null,0);
+                            _communicator.ExecuteCommandWithResponse(WrxrAddress.Value,"clearMaintReadyFlags");
                         }
                     },
                     () =>
@@ -255,7 +255,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                         ChannelChanged?.Invoke(this, EventArgs.Empty);
                         if (WrxrAddress.Value?.Equals("00.00.00") == false && this is GenericDevice)
                         {
-                            _communicator.ExecuteCommandWithResponse(WrxrAddress.Value, "clearMaintReadyFlags", null, null, 0);
+                            _communicator.ExecuteCommandWithResponse(WrxrAddress.Value, "clearMaintReadyFlags");
                         }
                     }, $"i{wheelValue} i{channel}");
                 },

@@ -85,7 +85,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             // _discovery is not created until further down, so this initial set must not raise
             // ValueChanged. Instead the bridge is put on channel 4 directly, with the same
             // arguments the handler would send.
-            CurrentChannel.SetValueInternal(WirelessChannel.Channel4);
+            CurrentChannel.SetValueInternal(WirelessChannel.Ch4);
             _communicator.ExecuteCommandWithResponse(_communicator.BridgeAddress, "setChannel", null, null, "i4 i7212");
             ExitCommand = new DelegateCommand(() => Close?.Invoke(this, EventArgs.Empty));
 

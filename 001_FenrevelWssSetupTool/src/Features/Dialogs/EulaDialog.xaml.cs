@@ -14,7 +14,7 @@ namespace Fenrevel.Wss.SetupTool.Features.Dialogs
             {
                 // The RTF resource is turned into bytes with the system default code page before
                 // being loaded into the box.
-                RichTextBox.Selection.Load(new MemoryStream(Encoding.Default.GetBytes(Resources.SetupToolEula)), DataFormats.Rtf);
+                RichTextBox.Selection.Load(new MemoryStream(Encoding.Default.GetBytes(Properties.Resources.SetupToolEula)), DataFormats.Rtf);
             };
         }
 

@@ -1,4 +1,5 @@
 using Fenrevel.SignaLink;
+using SetupTool.Install;
 using System;
 using System.IO;
 
