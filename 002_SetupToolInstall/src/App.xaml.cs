@@ -24,12 +24,12 @@ namespace SetupTool.Install
                 {
                     CustomRequirements = new List<RequirementViewModel>
                     {
-                        new Python27Requirement(resourceManager, resourceManager.SaveFile("get_pip.py", Resources.get_pip)),
+                        new Python27Requirement(resourceManager, resourceManager.SaveFile("get_pip.py", SetupTool.Install.Properties.Resources.get_pip)),
                         new DriverRequirement(resourceManager)
                     }
                 })
-                .RequireEula(Resources.SetupToolEula)
-                .CreateProgramDataDirectory("Northwind")
+                .RequireEula(SetupTool.Install.Properties.Resources.SetupToolEula)
+                .CreateProgramDataDirectory(@"Fenrevel\WSS Setup Tool")
                 .RunInstall(new SetupToolProperties(msiProperties.ProductName), msiProperties);
         }
     }
