@@ -277,7 +277,7 @@ namespace Fenrevel.SignaLink
             });
             _listeners.Add(listener);
             listener.Timer.Change(timeoutMs, Timeout.Infinite);
-            Write(new { op = "mcast", func = command, args = (string)null });
+            Write(new { op = "mcast", func = command });
             return listener;
         }
 
@@ -394,9 +394,14 @@ namespace Fenrevel.SignaLink
                     (Action<int> OnComplete, Action<float> OnProgress) upload;
                     lock (_sync)
                     {
-                        if (!_uploads.TryGetValue(id, out upload) || (ended && !_uploads.Remove(id)))
+                        if (!_uploads.TryGetValue(id, out upload))
                         {
                             return;
+                        }
+
+                        if (ended)
+                        {
+                            _uploads.Remove(id);
                         }
                     }
 

@@ -60,6 +60,22 @@ def emit(**event):
     sys.stdout.flush()
 
 
+def handle(comm, request, uploads, reply_name):
+    if request["op"] == "upload":
+        ident = request["id"]
+        uploads.append(SpyUploader.SpyUploader(
+            comm, to_addr(request["addr"]), request["path"],
+            lambda value: emit(event="progress", id=ident, value=value),
+            lambda code: emit(event="result", id=ident, code=code)))
+        return
+    func = request["func"]
+    args = parse_args(request.get("args"))
+    if request["op"] == "rpc":
+        comm.rpc(to_addr(request["addr"]), "callback", reply_name("reply", func), native(func), *args)
+    else:
+        comm.mcast_rpc(1, 5, "callback", reply_name("mcast", func), native(func), *args)
+
+
 def main(argv):
     comm = snap.Snap(license_file=argv[2] if len(argv) > 2 else None, funcs={})
     registered = set()
@@ -102,19 +118,11 @@ def main(argv):
             continue
         if request is None:
             return 0
-        if request["op"] == "upload":
-            ident = request["id"]
-            uploads.append(SpyUploader.SpyUploader(
-                comm, to_addr(request["addr"]), request["path"],
-                lambda value, ident=ident: emit(event="progress", id=ident, value=value),
-                lambda code, ident=ident: emit(event="result", id=ident, code=code)))
-            continue
-        func = request["func"]
-        args = parse_args(request.get("args"))
-        if request["op"] == "rpc":
-            comm.rpc(to_addr(request["addr"]), "callback", reply_name("reply", func), native(func), *args)
-        else:
-            comm.mcast_rpc(1, 5, "callback", reply_name("mcast", func), native(func), *args)
+        try:
+            handle(comm, request, uploads, reply_name)
+        except Exception as e:
+            # A request the radio can't take (a bad address, say) goes unanswered.
+            sys.stderr.write("%s: %s\n" % (request, e))
     return 2
 
 
