@@ -96,6 +96,19 @@ public class PythonCommunicatorTests
     }
 
     [Fact]
+    public void RequestErrorsHandsOnTheReceiversEvents()
+    {
+        using var network = new SnapNetwork().Connect();
+        network.Call(SnapNetwork.Receiver, "enableMaintenanceMode");
+        var events = new TaskCompletionSource<Message>();
+
+        network.Communicator.RequestErrors(m => events.TrySetResult(m));
+
+        Message message = SnapNetwork.Wait(events.Task);
+        Assert.Equal((SnapNetwork.Receiver, "Zone 2 Trouble, WSS System - Setup Mode"), (message.Address, message.Data));
+    }
+
+    [Fact]
     public void EndBroadcastListeningStopsWithoutEnd()
     {
         using var network = new SnapNetwork().Connect();
