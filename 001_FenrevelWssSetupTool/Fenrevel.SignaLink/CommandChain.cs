@@ -75,7 +75,8 @@ namespace Fenrevel.SignaLink
             ChainCommand command;
             lock (_sync)
             {
-                if (run != _run || !IsExecuting)
+                // End moves _run on, so a run that has ended never matches.
+                if (run != _run)
                 {
                     return;
                 }

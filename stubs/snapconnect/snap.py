@@ -24,6 +24,10 @@ def _fmt(addr):
     return ".".join("%02X" % b for b in bytearray(addr))
 
 
+def _addr(text):
+    return bytes(bytearray(int(p, 16) for p in text.split(".")))
+
+
 def _text(value):
     return value if isinstance(value, type(u"")) else value.decode("latin-1")
 
@@ -270,7 +274,7 @@ class Snap(object):
         if network.state["stick"]["port"] != port:
             raise IOError("could not open port %s" % port)
         self._network, self._serial = network, (serial_type, port)
-        bridge = bytes(bytearray(int(p, 16) for p in network.state["stick"]["address"].split(".")))
+        bridge = _addr(network.state["stick"]["address"])
         self._schedule(lambda: self._hook(hooks.HOOK_SERIAL_OPEN, serial_type, port, bridge))
 
     def rpc(self, dst, name, *args):
@@ -318,6 +322,6 @@ class Snap(object):
 
     def _receive(self, addr, name, value):
         if name in self._funcs:
-            self._source = bytes(bytearray(int(p, 16) for p in addr.split(".")))
+            self._source = _addr(addr)
             self._funcs[name](value)
             self._source = None
