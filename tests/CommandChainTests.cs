@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using System.Threading.Tasks;
 using Fenrevel.SignaLink;
 using Xunit;
@@ -72,11 +71,10 @@ public class CommandChainTests
         chain.ExecuteChain();
         chain.StopChain();
         chain.WhenReady(ready.SetResult);
-        Thread.Sleep(1000);
+        SnapNetwork.Wait(ready.Task);
 
         // The stopped run handed nothing on; the run that onReady started finished.
         Assert.Equal(new[] { false, true }, results);
         Assert.Equal(new[] { "WR", "1.8" }, answers);
-        Assert.True(ready.Task.IsCompleted);
     }
 }

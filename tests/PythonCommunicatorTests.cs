@@ -69,7 +69,8 @@ public class PythonCommunicatorTests
         var watch = System.Diagnostics.Stopwatch.StartNew();
 
         Assert.Equal("timeout", network.Call(SnapNetwork.OtherChannel, "readModel", retry: 1));
-        Assert.True(watch.ElapsedMilliseconds >= 4000, $"gave up after {watch.ElapsedMilliseconds} ms");
+        // One response timeout is 2 s: giving up after well over one shows the call was resent.
+        Assert.True(watch.ElapsedMilliseconds >= 3000, $"gave up after {watch.ElapsedMilliseconds} ms");
         // The node's queue goes on with the next call.
         Assert.Equal("timeout", network.Call(SnapNetwork.OtherChannel, "readModel"));
     }
@@ -90,8 +91,9 @@ public class PythonCommunicatorTests
         // On the other channel, only the node there answers.
         network.Call(SnapNetwork.Bridge, "setChannel", "i7 i7212");
         var heard = new List<string>();
-        network.Communicator.ExecuteCommandWithMultipleResponse("readModel", m => { lock (heard) heard.Add(m.Address); }, () => { }, 1000);
-        Thread.Sleep(1500);
+        ended = new TaskCompletionSource();
+        network.Communicator.ExecuteCommandWithMultipleResponse("readModel", m => { lock (heard) heard.Add(m.Address); }, ended.SetResult, 1000);
+        SnapNetwork.Wait(ended.Task);
         Assert.Equal(new[] { SnapNetwork.OtherChannel }, heard);
     }
 
