@@ -42,7 +42,7 @@ namespace Fenrevel.SignaLink
         /// </summary>
         public void AddCommand(string address, string command, string args, Action<string> onResponse, Func<bool> onTimeout, int retry)
         {
-            _commands.Add(new ChainCommand(address, command, args, onResponse, onTimeout, retry));
+            _commands.Add(new ChainCommand { Address = address, Command = command, Args = args, OnResponse = onResponse, OnTimeout = onTimeout, Retry = retry });
         }
 
         public void ExecuteChain()
@@ -141,6 +141,14 @@ namespace Fenrevel.SignaLink
             onReady?.Invoke();
         }
 
-        private sealed record ChainCommand(string Address, string Command, string Args, Action<string> OnResponse, Func<bool> OnTimeout, int Retry);
+        private sealed class ChainCommand
+        {
+            public string Address;
+            public string Command;
+            public string Args;
+            public Action<string> OnResponse;
+            public Func<bool> OnTimeout;
+            public int Retry;
+        }
     }
 }

@@ -65,7 +65,15 @@ namespace Fenrevel.SignaLink
         /// </summary>
         public void Start(string license = null)
         {
-            var info = new ProcessStartInfo(_filesystem.PythonExecutablePath ?? string.Empty)
+            var arguments = new List<string> { _filesystem.SnapPythonScriptPath, Port };
+            if (license != null)
+            {
+                arguments.Add(Path.Combine(_filesystem.LicenseFilePath, license));
+            }
+
+            // Each argument is quoted, so a path with spaces (the ProgramData folder) stays whole.
+            var info = new ProcessStartInfo(_filesystem.PythonExecutablePath ?? string.Empty,
+                string.Join(" ", arguments.Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -73,13 +81,6 @@ namespace Fenrevel.SignaLink
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            info.ArgumentList.Add(_filesystem.SnapPythonScriptPath);
-            info.ArgumentList.Add(Port);
-            if (license != null)
-            {
-                info.ArgumentList.Add(Path.Combine(_filesystem.LicenseFilePath, license));
-            }
-
             UsingLicense = license != null;
             Process process;
             try

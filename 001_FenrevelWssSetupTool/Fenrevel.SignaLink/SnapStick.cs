@@ -11,7 +11,7 @@ namespace Fenrevel.SignaLink
         /// </summary>
         public static string DiscoverPort()
         {
-            if (!OperatingSystem.IsWindows())
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
             {
                 return null;
             }

@@ -28,7 +28,7 @@ namespace Fenrevel.Install.UserInterface
         /// <summary>The stand-in reads no resources of the assembly; the namespace names its folder.</summary>
         public ResourceManager(Assembly assembly, string ns)
         {
-            _folder = Directory.CreateTempSubdirectory(ns).FullName;
+            _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), ns + Path.GetRandomFileName())).FullName;
         }
 
         /// <summary>Writes the bytes to the named file and returns its path.</summary>
