@@ -151,6 +151,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
         private void CommunicatorOnSerialDisconnected(object sender, EventArgs e)
         {
             HasError = true;
+            StopCommunicator();
             CheckForSnapStick();
         }
 
