@@ -27,6 +27,25 @@ public class AnalyzerTests
         Assert.Equal(2, data.Highest);
     }
 
+    [Fact]
+    public void AScanStoresEveryChannelAndTheNodesChannelsStandAboveTheQuietOnes()
+    {
+        using var network = new SnapNetwork().Connect();
+        var data = Enumerable.Range(0, 14).Select(_ => new ChannelData()).ToArray();
+
+        // As AnalyzerViewModel.ScanResponse reads the answer: one byte a channel.
+        string scan = network.Call(SnapNetwork.Bridge, "scanEnergy");
+        for (int i = 0; i < 14; i++)
+        {
+            data[i].AddSample(scan[i]);
+        }
+
+        Assert.All(data, d => Assert.Equal(d.Samples, d.Energy.Sum()));
+        int Reading(int channel) => System.Array.FindIndex(data[channel].Energy, n => n > 0);
+        int quietest = new[] { 4, 7 }.Min(Reading);
+        Assert.All(Enumerable.Range(0, 14).Except(new[] { 4, 7 }), c => Assert.True(Reading(c) < quietest, $"channel {c}"));
+    }
+
     [Theory]
     [InlineData(240, 1, 1, 0, 0, 255)]
     [InlineData(120, 1, 1, 0, 255, 0)]

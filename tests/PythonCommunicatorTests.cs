@@ -18,17 +18,21 @@ public class PythonCommunicatorTests
         Assert.Equal(SnapNetwork.Bridge, network.Communicator.BridgeAddress);
     }
 
-    [Fact]
-    public void AnUnopenablePortRaisesError()
+    [Theory]
+    [InlineData("COM9", null)]
+    [InlineData("COM3", "5E.10.01 licence")]
+    public void AnUnopenablePortOrARefusedLicenceRaisesErrorAndNoConnect(string port, string license)
     {
-        using var network = new SnapNetwork("COM9");
+        using var network = new SnapNetwork(port);
         var error = new TaskCompletionSource<string>();
         network.Communicator.SerialConnected += (_, _) => error.TrySetResult("connected");
         network.Communicator.Error += (_, e) => error.TrySetResult(e.Message);
+        File.WriteAllText(Path.Combine(network.LicenseFilePath, "5E.10.01 licence"), "licence");
 
-        network.Communicator.Start();
+        network.Communicator.Start(license);
 
-        Assert.Contains("COM9", SnapNetwork.Wait(error.Task));
+        // The licence file's whole path, space and all, reaches the script.
+        Assert.EndsWith(license == null ? port : Path.Combine(network.LicenseFilePath, license), SnapNetwork.Wait(error.Task));
     }
 
     [Fact]

@@ -7,8 +7,8 @@ Requests arrive on stdin and events leave on stdout, one JSON object a line. Req
   {"op": "upload", "id": 1, "addr": "12.34.56", "path": "image.bin"}       SpyUploader
 Args are typed words: i = int, s = string, a = SNAP address ("i8 s<text>", "a12.34.56").
 Events: open (addr = bridge), error (message), reply and mcast (func, addr, data), progress
-(id, value from 0 to 1) and result (id, code). The script ends when stdin closes, when the port
-can't be opened (after error) and when the stick's link is lost.
+(id, value from 0 to 1) and result (id, code). The script ends when stdin closes, when the licence
+is refused or the port can't be opened (after error) and when the stick's link is lost.
 """
 from __future__ import print_function
 import json
@@ -77,8 +77,8 @@ def handle(comm, request, uploads, reply_name):
 
 
 def main(argv):
-    comm = snap.Snap(license_file=argv[2] if len(argv) > 2 else None, funcs={})
     registered = set()
+    closed = []
 
     def reply_name(kind, func):
         """Replies come back to kind_func(value), so a late reply can't pass for another one."""
@@ -89,10 +89,11 @@ def main(argv):
                                                        addr=fmt_addr(comm.rpc_source_addr())))
         return name
 
-    comm.set_hook(snap.hooks.HOOK_SERIAL_OPEN, lambda serial_type, port, addr: emit(event="open", addr=fmt_addr(addr)))
-    closed = []
-    comm.set_hook(snap.hooks.HOOK_SERIAL_CLOSE, lambda serial_type, port: closed.append(port))
     try:
+        # A licence that snapconnect refuses ends the script here, as a port that can't be opened.
+        comm = snap.Snap(license_file=argv[2] if len(argv) > 2 else None, funcs={})
+        comm.set_hook(snap.hooks.HOOK_SERIAL_OPEN, lambda serial_type, port, addr: emit(event="open", addr=fmt_addr(addr)))
+        comm.set_hook(snap.hooks.HOOK_SERIAL_CLOSE, lambda serial_type, port: closed.append(port))
         comm.open_serial(snap.SERIAL_TYPE_RS232, native(argv[1]))
     except Exception as e:
         emit(event="error", message=str(e))

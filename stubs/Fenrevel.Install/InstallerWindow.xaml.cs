@@ -1,3 +1,5 @@
+// Stand-in (stubs/) for the maker's installer framework's window, which these machines lack: it
+// shows the EULA, runs the requirements' downloads and creates the ProgramData folder on Install.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -3,7 +3,8 @@ call. The SNAP Stick and the WSS nodes are simulated from a JSON network file, n
 environment variable SNAPCONNECT_NETWORK (default: network.json beside this file). Every state
 change of a node is written back to that file, so it survives a restart of the script. Only nodes
 on the stick's channel and network id hear a packet or are heard; a node's reply is sent after the
-node has run the function. Deleting the file while the port is open unplugs the stick."""
+node has run the function. Deleting the file while the port is open unplugs the stick. The
+stand-in can't verify a licence, so it refuses every licence file it is given."""
 from __future__ import division
 import json
 import os
@@ -210,11 +211,14 @@ class Stick(object):
         self.s["channel"], self.s["network_id"] = channel, network_id
 
     def scanEnergy(self):
-        # One energy byte per channel: the channel's noise, every node on it, and some jitter.
-        energy = list(self.s["noise"])
+        # One energy byte per channel, under the 80 that the analyzer stores: the channel's noise,
+        # raised by half the link quality of the strongest node on it, and some jitter.
+        noise = self.s["noise"]
+        energy = list(noise)
         for node in self.network.nodes:
-            energy[node.s["channel"]] += node.s["link_quality"] // 4
-        return bytes(bytearray(min(255, e + random.randint(0, 3)) for e in energy))
+            channel = node.s["channel"]
+            energy[channel] = max(energy[channel], noise[channel] + node.s["link_quality"] // 2)
+        return bytes(bytearray(min(79, e + random.randint(0, 3)) for e in energy))
 
 
 class Network(object):
@@ -249,8 +253,8 @@ class Network(object):
 
 class Snap(object):
     def __init__(self, license_file=None, funcs=None):
-        if license_file is not None and not os.path.isfile(license_file):
-            raise IOError("license file not found: %s" % license_file)
+        if license_file is not None:
+            raise IOError("license refused (the stand-in radio can't verify one): %s" % license_file)
         self._funcs = dict(funcs or {})
         self._hooks = {}
         self._due = []
