@@ -9,9 +9,8 @@ internal sealed class AppStart
     public static void Run(IUnityContainer container)
     {
         // Show the splash screen asap, as other services being created might take a while to start on some machines.
-        WindowService windowService = container.Resolve<WindowService>();
-        // Resolved by its concrete type, not IWindowService, so Unity builds this instance
-        // separately from the IWindowService singleton.
+        // Resolved through IWindowService, so this is the container's one WindowService.
+        IWindowService windowService = container.Resolve<IWindowService>();
         windowService.StartLaunchWindow();
     }
 }

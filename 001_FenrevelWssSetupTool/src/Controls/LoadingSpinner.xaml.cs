@@ -1,7 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
-using System.Drawing;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace Fenrevel.Wss.SetupTool.Controls;
 
@@ -22,8 +22,7 @@ public partial class LoadingSpinner : UserControl
             new UIPropertyMetadata(1f));
 
     /// <summary>
-    /// Typed as System.Drawing.Brush, not the WPF brush type, since that namespace is the one
-    /// imported. Defaults to white.
+    /// A WPF brush, so it can be bound and used as a fill. Defaults to white.
     /// </summary>
     public static readonly DependencyProperty SpinColorProperty =
         DependencyProperty.RegisterAttached(

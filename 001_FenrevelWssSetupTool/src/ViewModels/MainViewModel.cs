@@ -163,7 +163,8 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             IsScanning = true;
 
             // Polls error status every 10 000 ms on a timer thread. Only replies with data whose
-            // address matches a receiver in the list are applied; all others are dropped.
+            // address matches a receiver in the list are applied; all others are dropped. The list
+            // is searched on the UI thread, which is the one that changes it.
             _statusTimer = new Timer(10_000);
             _statusTimer.Elapsed += (_, __) =>
             {
@@ -172,7 +173,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                     if (msg.Data != null)
                     {
                         // Only process the info received from an actual WRX device.
-                        if (Devices.Where(d => d.Address.Value.Equals(msg.Address)).FirstOrDefault() is ReceiverDevice device)
+                        if (Application.Current.Dispatcher.Invoke(() => Devices.Where(d => d.Address.Value.Equals(msg.Address)).FirstOrDefault()) is ReceiverDevice device)
                         {
                             device.SetErrors(msg.Data);
                         }
@@ -395,12 +396,12 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             }, null, 2);
 
             // Each MAC read must be directly followed by that slot's battery read. For an unpaired
-            // slot ("00.00.00"), SkipNext skips exactly that battery read, so reordering the
-            // commands would skip the wrong one.
+            // slot ("00.00.00", or no data), SkipNext skips exactly that battery read, so
+            // reordering the commands would skip the wrong one.
             _receiverChain.AddCommand(null, "readWR1MAC", null, (val) =>
             {
                 _receiverChain.Device.Wr1Address.SetValueInternal(val);
-                if (val.Equals("00.00.00"))
+                if (val == null || val.Equals("00.00.00"))
                 {
                     _receiverChain.Device.Wr1Paired = false;
                     _receiverChain.SkipNext();
@@ -435,7 +436,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             _receiverChain.AddCommand(null, "readWR2MAC", null, (val) =>
             {
                 _receiverChain.Device.Wr2Address.SetValueInternal(val);
-                if (val.Equals("00.00.00"))
+                if (val == null || val.Equals("00.00.00"))
                 {
                     _receiverChain.Device.Wr2Paired = false;
                     _receiverChain.SkipNext();
@@ -467,7 +468,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             _receiverChain.AddCommand(null, "readWR3MAC", null, (val) =>
             {
                 _receiverChain.Device.Wr3Address.SetValueInternal(val);
-                if (val.Equals("00.00.00"))
+                if (val == null || val.Equals("00.00.00"))
                 {
                     _receiverChain.Device.Wr3Paired = false;
                     _receiverChain.SkipNext();
@@ -499,7 +500,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             _receiverChain.AddCommand(null, "readWTXMMAC", null, (val) =>
             {
                 _receiverChain.Device.WtxAddress.SetValueInternal(val);
-                if (val.Equals("00.00.00"))
+                if (val == null || val.Equals("00.00.00"))
                 {
                     _receiverChain.Device.WtxPaired = false;
                     _receiverChain.Device.WtxBattery.Value = "Not Available";

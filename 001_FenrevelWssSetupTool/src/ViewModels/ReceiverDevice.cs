@@ -246,7 +246,8 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
 
         /// <summary>
         /// Returns false after showing an error for two cases: the all-zero address outside the
-        /// WTX-M slot, and an address already used by WR1, WR2 or WTX-M. Any other string passes.
+        /// WTX-M slot, and an address already used by WR1, WR2, WR3 or WTX-M. Any other string
+        /// passes.
         /// </summary>
         private bool MacAddressFilter(string s, bool isWtx = false)
         {
@@ -261,7 +262,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                     return false;
                 }
             }
-            else if (s.Equals(Wr1Address.Value) || s.Equals(Wr2Address.Value) || s.Equals(WtxAddress.Value))
+            else if (s.Equals(Wr1Address.Value) || s.Equals(Wr2Address.Value) || s.Equals(Wr3Address.Value) || s.Equals(WtxAddress.Value))
             {
                 _windowService.PromptConfirm("Error", "This address is already configured. Please enter a valid address.", MessageBoxButton.OK);
                 return false;

@@ -22,6 +22,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
         private Timer _timer;
         private Timer _timeoutTimer;
         private int _nodeCount;
+        private bool _exited;
 
         public bool HasError
         {
@@ -46,10 +47,10 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             _receiver = device;
             IsWaiting = true;
             // Stops both timers before disabling setup mode, so no poll is sent after the disable
-            // command.
+            // command; a reply that comes after the exit starts nothing again.
             ExitSetupModeCommand = new DelegateCommand(() =>
             {
-                
+                _exited = true;
                 _timer?.Stop();
                 _timeoutTimer?.Stop();
                 _timer = null;
@@ -61,6 +62,10 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             _communicator.ExecuteCommandWithResponse(_receiver.Address.Value, "enableSetupMode",
                 (val) =>
                 {
+                    if (_exited)
+                    {
+                        return;
+                    }
                     _timer = new Timer(1000d);
                     _timer.Elapsed += TimerOnElapsed;
                     _timer.Start();
@@ -95,7 +100,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                 _communicator.ExecuteCommandWithResponse(_receiver.Address.Value, "readSetupReadyStatus",
                     (val) =>
                     {
-                        if (val.Data.Equals("Setup Mode Ready"))
+                        if (!_exited && val.Data.Equals("Setup Mode Ready"))
                         {
                             // Polling pauses here while the node count is requested;
                             // SetupCommunicationPaths restarts it.
@@ -140,13 +145,13 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
         }
 
         /// <summary>
-        /// The guard keeps a repeated node-count response from adding the path twice. Node count
-        /// includes both ends, so count 3 gives one repeater plus the transmitter. Counts outside 2
-        /// to 5 leave the path empty.
+        /// The guard keeps a repeated node-count response from adding the path twice, and one that
+        /// comes after the exit from restarting the poll. Node count includes both ends, so count 3
+        /// gives one repeater plus the transmitter. Counts outside 2 to 5 leave the path empty.
         /// </summary>
         private void SetupCommunicationPaths(int nodeCount)
         {
-            if (CommunicationPath.Count > 0)
+            if (CommunicationPath.Count > 0 || _exited)
             {
                 return;
             }

@@ -166,7 +166,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             }
 
             // Parsing also extracts the firmware payload to a temporary file. The update later
-            // reads from that file.
+            // reads from the file of the last accepted package; a refused one's file is deleted.
             FirmwareInfo info = ParseFirmwareFile(result);
 
             if (info == null)
@@ -186,9 +186,12 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                 tmp[0] == info.MajorVersion && tmp[1] <= info.MinorVersion)
             {
                 FirmwarePath = result;
+                if (_extractedFirmwarePath != null) File.Delete(_extractedFirmwarePath);
+                _extractedFirmwarePath = info.PayloadPath;
             }
             else
             {
+                File.Delete(info.PayloadPath);
                 _windowService.ShowDialog("Error",
                     $"Cannot downgrade the firmware from {_device.SoftwareRev.Value} to {info.MajorVersion}.{info.MinorVersion}.");
             }
@@ -197,13 +200,19 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
         /// <summary>
         /// Package layout: the bytes "WSS", then a package version byte that must be 1, a major
         /// version byte and a little-endian Int16 minor version. All remaining bytes are the
-        /// payload. Returns null if the header does not match.
+        /// payload. Returns null if the header does not match or the file is shorter than it. The
+        /// file is only read, so a read-only file or one open in another program loads too.
         /// </summary>
         private FirmwareInfo ParseFirmwareFile(string file)
         {
             FirmwareInfo info = new FirmwareInfo();
-            using (BinaryReader reader = new BinaryReader(File.Open(file, FileMode.Open)))
+            using (BinaryReader reader = new BinaryReader(File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
+                if (reader.BaseStream.Length < 7)
+                {
+                    return null;
+                }
+
                 byte c1 = reader.ReadByte();
                 byte c2 = reader.ReadByte();
                 byte c3 = reader.ReadByte();
@@ -217,7 +226,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                     byte[] bytes = reader.ReadBytes((int)(reader.BaseStream.Length - reader.BaseStream.Position));
                     string tempFile = Path.GetTempFileName();
                     File.WriteAllBytes(tempFile, bytes);
-                    _extractedFirmwarePath = tempFile;
+                    info.PayloadPath = tempFile;
                     return info;
                 }
             }
@@ -275,6 +284,8 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                                     _communicator.StartFirmwareUpdate(_device.Address.Value, _extractedFirmwarePath,
                                         (int i) =>
                                         {
+                                            // The upload has ended, so its payload file goes.
+                                            File.Delete(_extractedFirmwarePath);
                                             // Result 3 is treated as success. Any other value is
                                             // reported as a failure together with its code.
                                             if (i == 3)
@@ -345,6 +356,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             /// </summary>
             public short MinorVersion;
             public byte PackageVersion;
+            public string PayloadPath;
         }
     }
 }

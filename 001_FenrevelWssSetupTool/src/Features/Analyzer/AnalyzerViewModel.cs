@@ -83,6 +83,9 @@ namespace Fenrevel.Wss.SetupTool.Features.Analyzer
 
         private readonly Timer _drawTimer;
 
+        /// <summary>1 while a scanEnergy request waits for its reply or timeout.</summary>
+        private int _requestPending;
+
         public BitmapSource GraphBitmap { get; set; }
 
         public BitmapSource ScaleBitmap { get; set; }
@@ -191,6 +194,7 @@ namespace Fenrevel.Wss.SetupTool.Features.Analyzer
         /// </summary>
         private void ScanResponse(Message msg)
         {
+            System.Threading.Interlocked.Exchange(ref _requestPending, 0);
             lock (_dataLock)
             {
                 // store the value for this channel
@@ -210,11 +214,17 @@ namespace Fenrevel.Wss.SetupTool.Features.Analyzer
         private void ScanTimeout()
         {
             // try again...
+            System.Threading.Interlocked.Exchange(ref _requestPending, 0);
             if (_isRunning) ScanEnergyRequest();
         }
 
+        /// <summary>
+        /// Sends nothing while a request is pending, so a restart soon after a stop does not start
+        /// a second loop beside the one that the pending reply carries on.
+        /// </summary>
         private void ScanEnergyRequest()
         {
+            if (System.Threading.Interlocked.Exchange(ref _requestPending, 1) == 1) return;
             _communicator.ExecuteCommandWithResponse(_communicator.BridgeAddress, "scanEnergy", ScanResponse, ScanTimeout, null);
         }
 

@@ -49,14 +49,16 @@ namespace Fenrevel.Wss.SetupTool.Features.Dialogs
         }
 
         /// <summary>
-        /// Keeps the dialog open when the filter rejects the text. MacAddress still holds the
-        /// rejected text until the user cancels.
+        /// Keeps the dialog open when the filter rejects the text; MacAddress is then null again,
+        /// so closing the window afterwards returns no address.
         /// </summary>
         private void OkClick(object sender, RoutedEventArgs e)
         {
             this.MacAddress = this.MacTextBox.Text;
             if (Filter?.Invoke(this.MacAddress) ?? true)
                 this.Close();
+            else
+                this.MacAddress = null;
         }
     }
 }
