@@ -31,14 +31,18 @@ namespace SetupTool.Install
 
         protected override void UpdateMet()
         {
-            ManagementClass mc = new ManagementClass("Win32_SystemDriver");
-            foreach (ManagementObject driver in mc.GetInstances())
+            using (ManagementClass mc = new ManagementClass("Win32_SystemDriver"))
+            using (ManagementObjectCollection drivers = mc.GetInstances())
             {
-                string name = driver.GetPropertyValue("Name")?.ToString();
-                if (name != null && name.Equals("FTDIBUS"))
+                foreach (ManagementObject driver in drivers)
                 {
-                    IsMet = true;
-                    return;
+                    string name = driver.GetPropertyValue("Name")?.ToString();
+                    driver.Dispose();
+                    if (name != null && name.Equals("FTDIBUS"))
+                    {
+                        IsMet = true;
+                        return;
+                    }
                 }
             }
             IsMet = false;
@@ -60,6 +64,12 @@ namespace SetupTool.Install
                 webClient.DownloadDataCompleted += (sender, e) =>
                 {
                     IsDownloading = false;
+                    // A failed download has no result; the Download button is offered again.
+                    if (e.Error != null)
+                    {
+                        CanDownload = true;
+                        return;
+                    }
                     Install(_resourceManager.SaveFile(FileName, e.Result));
                 };
                 webClient.DownloadDataAsync(new Uri(DownloadLink));
@@ -88,6 +98,7 @@ namespace SetupTool.Install
                     InstallComplete = true;
                     IsMet = true;
                 });
+                installProcess.Dispose();
             };
             installProcess.Start();
         }

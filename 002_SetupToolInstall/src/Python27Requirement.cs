@@ -64,6 +64,12 @@ namespace SetupTool.Install
                     webClient.DownloadDataCompleted += (sender, e) =>
                     {
                         IsDownloading = false;
+                        // A failed download has no result; the Download button is offered again.
+                        if (e.Error != null)
+                        {
+                            CanDownload = true;
+                            return;
+                        }
                         Install(_resourceManager.SaveFile(FileName, e.Result));
                     };
                     webClient.DownloadDataAsync(new Uri(DownloadLink));
@@ -88,6 +94,7 @@ namespace SetupTool.Install
                     {
                         InstallSnapConnect();
                     });
+                    installProcess.Dispose();
                 };
                 installProcess.Start();
             }
@@ -111,6 +118,7 @@ namespace SetupTool.Install
             installProcess.Exited += (sender, args) =>
             {
                 Application.Current.Dispatcher.Invoke(InstallSnapConnect);
+                installProcess.Dispose();
             };
             installProcess.Start();
         }
@@ -145,6 +153,7 @@ namespace SetupTool.Install
                     InstallComplete = true;
                     UpdateMet();
                 });
+                installProcess.Dispose();
             };
             installProcess.Start();
         }

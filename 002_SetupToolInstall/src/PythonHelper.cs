@@ -19,16 +19,15 @@ namespace SetupTool.Install
                 }
             }
 
-            if (pythonPath == null)
+            // The per-user install is looked at too when the machine-wide one has no pip; if
+            // neither has pip, the machine-wide one is returned.
+            using (RegistryKey currentUserKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Python\PythonCore\2.7\InstallPath\"))
             {
-                using (RegistryKey currentUserKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Python\PythonCore\2.7\InstallPath\"))
+                if (currentUserKey?.GetValue("") is string currentUserPath)
                 {
-                    if (currentUserKey?.GetValue("") is string currentUserPath)
-                    {
-                        pythonPath = currentUserPath;
-                        if (File.Exists(Path.Combine(currentUserPath, @"Scripts\pip.exe")))
-                            return currentUserPath;
-                    }
+                    pythonPath = pythonPath ?? currentUserPath;
+                    if (File.Exists(Path.Combine(currentUserPath, @"Scripts\pip.exe")))
+                        return currentUserPath;
                 }
             }
 
