@@ -34,13 +34,13 @@ internal static class CommitOnEnterBehavior
             return;
         }
 
-        if (e.NewValue is not bool)
+        if (e.NewValue is not bool commitOnEnter)
         {
             return;
         }
 
         // Setting true twice adds the handler twice; setting false removes one subscription.
-        if ((bool)e.NewValue)
+        if (commitOnEnter)
         {
             tb.PreviewKeyDown += ItemOnPreviewKeyDown;
         }

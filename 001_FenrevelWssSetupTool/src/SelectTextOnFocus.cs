@@ -24,22 +24,20 @@ internal static class SelectTextOnFocus
 
     private static void ActivePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not TextBox)
+        if (d is not TextBox textBox)
         {
             return;
         }
-
-        TextBox? textBox = d as TextBox;
 
         // ReSharper disable once InvertIf  -- It's clearer this way.
         if (e.NewValue as bool? == true) // We use this oddly structured conditional to safely handle nulls.
         {
             // Setting true more than once subscribes again; false removes only one subscription.
-            textBox!.GotKeyboardFocus += OnKeyboardFocusSelectText;
+            textBox.GotKeyboardFocus += OnKeyboardFocusSelectText;
         }
         else
         {
-            textBox!.GotKeyboardFocus -= OnKeyboardFocusSelectText;
+            textBox.GotKeyboardFocus -= OnKeyboardFocusSelectText;
         }
     }
 

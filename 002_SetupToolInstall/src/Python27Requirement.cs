@@ -35,7 +35,7 @@ namespace SetupTool.Install
                 if (PythonHelper.GetPythonPipPath() != null)
                 {
                     _pipInstalled = true;
-                    if (Directory.Exists(Path.Combine(path ?? "", @"Lib\site-packages\snapconnect")))
+                    if (Directory.Exists(Path.Combine(path, @"Lib\site-packages\snapconnect")))
                     {
                         IsMet = true;
                         return;
@@ -141,7 +141,7 @@ namespace SetupTool.Install
                 StartInfo =
                 {
                     FileName = pyPipPath,
-                    Arguments = $"install --extra-index-url https://update.synapse-wireless.com/pypi snapconnect",
+                    Arguments = "install --extra-index-url https://update.synapse-wireless.com/pypi snapconnect",
                 },
                 EnableRaisingEvents = true
             };

@@ -201,14 +201,14 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                 _communicator.ExecuteCommandWithResponse(Address.Value, "saveNvParam", (v) => { clearNVParams(); }, clearNVParams, "i8 s");
             };
 
-            Action clearNVParams2 = () =>
+            Action resetChannel = () =>
             {
                 _communicator.ExecuteCommandWithResponse(Address.Value, "saveNvParam", (v) => { clearDeviceName(); }, clearDeviceName, "i4 i4");
             };
 
             if (_windowService.PromptConfirm("Factory Default", "Are you sure you want to factory reset this device? Factory reset will clear all radio pairings and reset the battery meter on WR and WTX-M models. Battery powered devices MUST have their battery replaced after a factory reset.", MessageBoxButton.YesNo))
             {
-                clearNVParams2();
+                resetChannel();
             }
         }
 
@@ -235,8 +235,8 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             _communicator.ExecuteCommandWithResponse(Address.Value, "saveNvParam",
                 (m) =>
                 {
-                    var wheelValue = (int)Channel.Value;
-                    int channel = 7212;
+                    var channel = (int)Channel.Value;
+                    int networkId = 7212;
 
                     _communicator.ExecuteCommandWithResponse(Address.Value, "setChannel", (val) =>
                     {
@@ -257,7 +257,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                         {
                             _communicator.ExecuteCommandWithResponse(WrxrAddress.Value, "clearMaintReadyFlags");
                         }
-                    }, $"i{wheelValue} i{channel}");
+                    }, $"i{channel} i{networkId}");
                 },
                 () =>
                 {

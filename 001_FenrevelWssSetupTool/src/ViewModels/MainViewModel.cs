@@ -78,7 +78,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                 }, null, $"i{(int)args.NewValue} i7212");
                 // Maintenance mode is switched off on every receiver before the list is cleared,
                 // because afterwards nothing here holds a reference to them.
-                Devices.Where(d => d is ReceiverDevice).ForEach(d => (d as ReceiverDevice).MaintenanceMode = false);
+                Devices.OfType<ReceiverDevice>().ForEach(d => d.MaintenanceMode = false);
                 Devices.Clear();
                 SelectedDevice = null;
             };
@@ -99,7 +99,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                 {
                     IsScanning = true;
                     SelectedDevice = null;
-                    Devices.Where(d => d is ReceiverDevice).ForEach(d => (d as ReceiverDevice).MaintenanceMode = false);
+                    Devices.OfType<ReceiverDevice>().ForEach(d => d.MaintenanceMode = false);
                     Devices.Clear();
                     _discovery.StartScan();
                 }
@@ -281,19 +281,16 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             dev.ChannelChanged -= RemoveDevice;
             dev.FactoryDefaulted -= RemoveDevice;
 
-            if (dev is ReceiverDevice)
+            // Removing a receiver always forces Maintenance mode off and starts a new scan, which
+            // re-enables Maintenance mode on the receiver when it enumerates.
+            if (dev is ReceiverDevice rx)
             {
-                /// Removing a receiver always forces Maintenance mode off and starts a new scan,
-                /// which re-enables Maintenance mode on the receiver when it enumerates.
-                if (dev is ReceiverDevice rx)
+                rx.MaintenanceMode = false;
+                Application.Current.Dispatcher.Invoke(() =>
                 {
-                    rx.MaintenanceMode = false;
-                    Application.Current.Dispatcher.Invoke(() =>
-                    {
-                        RefreshDevicesCommand.Execute(null);
-                    }
-                    );
+                    RefreshDevicesCommand.Execute(null);
                 }
+                );
             }
             else
             {
@@ -326,7 +323,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             // Go through all devices and stop maintenance mode on receivers, if it was left in maintenance mode.
             foreach (var d in Devices)
             {
-                if (d is ReceiverDevice && (d as ReceiverDevice).MaintenanceMode)
+                if (d is ReceiverDevice receiver && receiver.MaintenanceMode)
                 {
                     _communicator.ExecuteCommandWithResponse(d.Address.Value, "disableMaintenanceMode", null, null);
                     shouldDelay = true;

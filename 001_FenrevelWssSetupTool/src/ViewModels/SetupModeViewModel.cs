@@ -30,7 +30,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
             set => SetProperty(ref _hasError, value);
         }
 
-        public ObservableCollection<PathNode> CommunicationPath { get; set; } = new ObservableCollection<PathNode> {  };
+        public ObservableCollection<PathNode> CommunicationPath { get; set; } = new ObservableCollection<PathNode>();
 
         public bool IsWaiting
         {
@@ -41,7 +41,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
         public ICommand ExitSetupModeCommand { get; set; }
 
         public event EventHandler Close;
-        public SetupModeViewModel(PythonCommunicator communicator, ReceiverDevice device):base()
+        public SetupModeViewModel(PythonCommunicator communicator, ReceiverDevice device)
         {
             _communicator = communicator;
             _receiver = device;

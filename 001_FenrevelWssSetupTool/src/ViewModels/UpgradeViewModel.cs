@@ -157,9 +157,9 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
         #endregion
         #region Public Methods
 
-        public void OnFileSelected(string result)
+        public void OnFileSelected(string fileName)
         {
-            if (!ExtensionMatches(Path.GetExtension(result)))
+            if (!ExtensionMatches(Path.GetExtension(fileName)))
             {
                 _windowService.ShowDialog("Cannot load Firmware file", "Please select a valid firmware file.");
                 return;
@@ -167,7 +167,7 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
 
             // Parsing also extracts the firmware payload to a temporary file. The update later
             // reads from the file of the last accepted package; a refused one's file is deleted.
-            FirmwareInfo info = ParseFirmwareFile(result);
+            FirmwareInfo info = ParseFirmwareFile(fileName);
 
             if (info == null)
             {
@@ -179,13 +179,13 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
 
             // The current revision is read as "major.minor". A null revision counts as 0.0, so any
             // package is accepted.
-            int[] tmp = _device.SoftwareRev.Value?.Split('.').Select(x => int.Parse(x)).ToArray() ?? new[] { 0, 0 };
+            int[] currentVersion = _device.SoftwareRev.Value?.Split('.').Select(x => int.Parse(x)).ToArray() ?? new[] { 0, 0 };
             // The update is allowed when the package is newer or the same version. For example,
             // 2.5 over 2.3 or 2.3 over 2.3 is allowed, but 1.9 over 2.0 is refused.
-            if (tmp[0] < info.MajorVersion ||
-                tmp[0] == info.MajorVersion && tmp[1] <= info.MinorVersion)
+            if (currentVersion[0] < info.MajorVersion ||
+                currentVersion[0] == info.MajorVersion && currentVersion[1] <= info.MinorVersion)
             {
-                FirmwarePath = result;
+                FirmwarePath = fileName;
                 if (_extractedFirmwarePath != null) File.Delete(_extractedFirmwarePath);
                 _extractedFirmwarePath = info.PayloadPath;
             }
@@ -282,13 +282,13 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                                     _device.IsUpdatingFirmware = true;
                                     Thread.Sleep(1500);
                                     _communicator.StartFirmwareUpdate(_device.Address.Value, _extractedFirmwarePath,
-                                        (int i) =>
+                                        (int result) =>
                                         {
                                             // The upload has ended, so its payload file goes.
                                             File.Delete(_extractedFirmwarePath);
                                             // Result 3 is treated as success. Any other value is
                                             // reported as a failure together with its code.
-                                            if (i == 3)
+                                            if (result == 3)
                                             {
                                                 ProgressString = "Update Complete";
                                                 ProgressValue = 100;
@@ -301,31 +301,31 @@ namespace Fenrevel.Wss.SetupTool.ViewModels
                                                 Thread.Sleep(3000);
                                                 _communicator.ExecuteCommandWithResponse(_device.Address.Value,
                                                     "forceOTAlock");
-                                                if (_device is GenericDevice androidDevice)
+                                                if (_device is GenericDevice genericDevice)
                                                 {
                                                     // Only devices paired to a receiver, shown by a
                                                     // non-zero receiver address, trigger a refresh of
                                                     // the receiver's stored revision flags.
-                                                    if (androidDevice.WrxrAddress.Value?.Equals("00.00.00") == false) {
-                                                        _communicator.ExecuteCommandWithResponse(androidDevice.WrxrAddress.Value,
+                                                    if (genericDevice.WrxrAddress.Value?.Equals("00.00.00") == false) {
+                                                        _communicator.ExecuteCommandWithResponse(genericDevice.WrxrAddress.Value,
                                                             "ClearSWRevFlags");
                                                     }
                                                 }
                                             }
                                             else
                                             {
-                                                _logger.LogError($"Firmware Update Failed. Error Code {i}");
+                                                _logger.LogError($"Firmware Update Failed. Error Code {result}");
                                                 _device.IsUpdatingFirmware = false;
                                                 ProgressString = "Error updating. Please try again.";
                                                 IsError = true;
                                                 ProgressValue = 0;
                                             }
-                                        }, (float chunk) =>
+                                        }, (float progress) =>
                                         {
                                             ProgressString = "Updating";
-                                            // chunk is a fraction from 0 to 1. For example, 0.42
+                                            // progress is a fraction from 0 to 1. For example, 0.42
                                             // shows 42.
-                                            ProgressValue = (int)(100f * chunk);
+                                            ProgressValue = (int)(100f * progress);
                                         });
                                     _logger.LogInfo("Device unlocked - Starting update");
                                 }

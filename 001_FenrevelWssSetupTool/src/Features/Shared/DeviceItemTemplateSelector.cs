@@ -13,9 +13,8 @@ namespace Fenrevel.Wss.SetupTool.Features.Shared
         /// </summary>
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
-            if (container is FrameworkElement element && item != null && item is BaseDevice)
+            if (container is FrameworkElement element && item is BaseDevice device)
             {
-                var device = item as BaseDevice;
                 if (device.IsPaired)
                 {
                     return element.FindResource("PairedDeviceTemplate") as DataTemplate;

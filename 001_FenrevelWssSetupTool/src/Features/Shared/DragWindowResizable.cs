@@ -25,7 +25,7 @@ namespace Fenrevel.Wss.SetupTool.Features.Shared
         }
         private Window GetWindow()
         {
-            return AssociatedObject.GetAncestors().OfType<Window>().First() as Window;
+            return AssociatedObject.GetAncestors().OfType<Window>().First();
         }
         void OnMouseDown(object sender, MouseButtonEventArgs e)
         {

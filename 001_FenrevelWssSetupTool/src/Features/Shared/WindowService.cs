@@ -96,7 +96,7 @@ namespace Fenrevel.Wss.SetupTool.Features.Shared
         {
             // Dialogs need an STA thread, so calls from other threads re-enter through the UI
             // dispatcher. Invoke blocks until the user dismisses the dialog.
-            if (Thread.CurrentThread.GetApartmentState() != System.Threading.ApartmentState.STA)
+            if (Thread.CurrentThread.GetApartmentState() != ApartmentState.STA)
             {
                 Application.Current.Dispatcher.Invoke(() => ShowDialog(title, message));
                 return;
@@ -119,10 +119,10 @@ namespace Fenrevel.Wss.SetupTool.Features.Shared
             {
                 Owner = this._mainWindow
             };
-            var x = cd.ShowDialog();
+            var result = cd.ShowDialog();
             if (cd.IsCancelled)
                 return false;
-            if (x != true)
+            if (result != true)
                 return false;
             return true;
         }
